@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+
+namespace PriraFen;
+
+public sealed class FileManifest
+{
+    public string Version { get; set; } = "";
+
+    public List<ManifestFile> Files { get; set; } = [];
+
+    public long TotalBytes { get; set; }
+}
+
+public sealed record AuthRequest(
+    string Username,
+    string Password,
+    string? ClientToken = null);
+
+public sealed record AuthResponse(
+    string AccessToken,
+    string ClientToken,
+    UserProfile SelectedProfile);
+
+public sealed record UserProfile(string Id, string Name);
+
+public sealed record ServerCatalogEntry(
+    string Id,
+    string Name,
+    string Description,
+    string? Version,
+    string? Loader,
+    bool Online);
+
+public sealed record ProgressInfo(
+    string Message,
+    double Percent,
+    long CompletedBytes,
+    long TotalBytes);
