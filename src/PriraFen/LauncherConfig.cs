@@ -21,6 +21,15 @@ public sealed class LauncherConfig
     public RuntimeConfiguration Runtime { get; set; } = new();
 }
 
+public sealed class ModuleConfiguration
+{
+    public string[] ModulePath { get; set; } = [];
+    public string[] Modules { get; set; } = [];
+    public Dictionary<string, string> Exports { get; set; } = new();
+    public Dictionary<string, string> Opens { get; set; } = new();
+    public Dictionary<string, string> Reads { get; set; } = new();
+}
+
 public sealed class RuntimeConfiguration
 {
     public string Version { get; set; } = "17";

@@ -11,6 +11,22 @@ public sealed class FileManifest
     public long TotalBytes { get; set; }
 }
 
+public sealed class ManifestFile
+{
+    public string Path { get; set; } = "";
+
+    public long Size { get; set; }
+
+    public string Sha256 { get; set; } = "";
+}
+
+public sealed record LauncherUpdate(
+    string Version,
+    string Url,
+    string Sha256,
+    string PrestarterUrl,
+    string PrestarterSha256);
+
 public sealed record AuthRequest(
     string Username,
     string Password,
