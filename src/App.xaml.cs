@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace PriraFen;
+
+public partial class App : Application;
