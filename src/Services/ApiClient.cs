@@ -9,11 +9,12 @@ namespace PriraFen.Services;
 
 public sealed class ApiClient : IDisposable
 {
-    private static readonly Uri[] Endpoints =
-    [
-        new("https://launcher.example:17549/"),
-        new("https://192.168.0.194:17549/")
-    ];
+    private static readonly Uri[] Endpoints = Environment.GetEnvironmentVariable("DRANELOR_API_URL") is { Length: > 0 } url
+        ? [new(url)]
+        : [
+            new("https://launcher.example:17549/"),
+            new("https://192.168.0.194:17549/")
+        ];
 
     private readonly HttpClient _http = new(CreateHandler()) { Timeout = TimeSpan.FromSeconds(30) };
     private Uri? _baseUri;
@@ -156,7 +157,7 @@ public sealed class ApiClient : IDisposable
 
     public Uri Resolve(string relativeOrAbsoluteUrl)
     {
-        return Uri.TryCreate(relativeOrAbsoluteUrl, UriKind.Absolute, out var uri) ? uri : new Uri(BaseUri, relativeOrAbsoluteUrl.TrimStart('/'));
+        return Uri.TryCreate(relativeOrAbsoluteUrl, UriKind.Absolute, out var uri) && !uri.IsFile ? uri : new Uri(BaseUri, relativeOrAbsoluteUrl.TrimStart('/'));
     }
 
     private async Task EnsureConnectedAsync(CancellationToken cancellationToken)
