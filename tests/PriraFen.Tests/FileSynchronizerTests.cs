@@ -14,13 +14,14 @@ public sealed class FileSynchronizerTests(LauncherEnvironment environment)
         using var api = new ApiClient();
         var config = await environment.GetConfigAsync(api);
         var settings = environment.NewSettings();
+        var files = new FileSynchronizer(api);
         var game = Path.Combine(settings.InstallDirectory, "DranelorCity");
         var stray = Path.Combine(Directory.CreateDirectory(Path.Combine(game, "mods")).FullName, "stray.jar");
         File.WriteAllText(stray, "old mod");
         var options = Path.Combine(game, "options.txt");
         File.WriteAllLines(options, ["lang:ru_ru", """resourcePacks:["vanilla","file/Foliage-Pack.zip","file/User.zip"]"""]);
 
-        await new FileSynchronizer(api).SynchronizeAsync(config, settings, false, _progress, default);
+        await files.SynchronizeAsync(config, settings, false, _progress, default);
 
         foreach (var file in (await api.GetManifestAsync(config.ManifestUrl)).Files)
         {
@@ -33,7 +34,7 @@ public sealed class FileSynchronizerTests(LauncherEnvironment environment)
         var core = Path.Combine(game, "libraries", "dranelor-core.jar");
         var original = File.ReadAllBytes(core);
         File.WriteAllBytes(core, new byte[original.Length]);
-        await new FileSynchronizer(api).SynchronizeAsync(config, settings, true, _progress, default);
+        await files.SynchronizeAsync(config, settings, true, _progress, default);
         Assert.Equal(original, File.ReadAllBytes(core));
     }
 

@@ -20,7 +20,11 @@ public sealed class GameLauncherTests(LauncherEnvironment environment)
         using var process = launcher.Start(config, settings, await api.GetYggdrasilMetadataAsync(config), api.BaseUri);
         await process.WaitForExitAsync();
         var log = "";
-        for (var i = 0; i < 100 && !log.Contains("Exit code: 0"); i++, await Task.Delay(50)) log = File.ReadAllText(launcher.LastLogPath);
+        for (var i = 0; i < 100 && !log.Contains("Exit code: 0"); i++)
+        {
+            await Task.Delay(50);
+            log = File.ReadAllText(launcher.LastLogPath);
+        }
 
         var game = Path.Combine(settings.InstallDirectory, "DranelorCity");
         Assert.Contains("\n-Xmx3072M\n", log);
