@@ -34,7 +34,6 @@ public sealed class GameLauncher
         Add(info, "-Djava.library.path=" + Path.Combine(gameDir, "natives", "mustdie", "x86-64"));
         Add(info, "-Dorg.lwjgl.librarypath=" + Path.Combine(gameDir, "natives", "mustdie", "x86-64"));
         Add(info, "-Dio.netty.native.workdir=" + Path.Combine(gameDir, "natives", "mustdie", "x86-64"));
-        var yggdrasilMetadataUrl = config.YggdrasilPublicUrl;
         if (apiBaseUri.Host == "192.168.0.194")
         {
             var hostsFile = Path.Combine(root, "runtime", "dranelor.hosts");
@@ -44,7 +43,7 @@ public sealed class GameLauncher
                 "192.168.0.194 game-auth.example"]);
             Add(info, "-Djdk.net.hosts.file=" + hostsFile);
         }
-        Add(info, $"-javaagent:{agentPath}={yggdrasilMetadataUrl}");
+        Add(info, $"-javaagent:{agentPath}={config.YggdrasilPublicUrl}");
         Add(info, "-Dauthlibinjector.yggdrasil.prefetched=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(yggdrasilMetadata)));
 
         foreach (var arg in config.JvmArgs) Add(info, arg.Replace("${version_name}", config.Version, StringComparison.Ordinal));
