@@ -132,7 +132,7 @@ public sealed class FileSynchronizer(ApiClient api)
         var home = Directory.GetParent(Directory.GetParent(stageJavaw)!.FullName)!.FullName;
         if (Directory.Exists(runtimeRoot)) Directory.Delete(runtimeRoot, true);
         Directory.Move(home, runtimeRoot);
-        await File.WriteAllTextAsync(Path.Combine(runtimeRoot, ".version"), config.Runtime.Version, cancellationToken);
+        await File.WriteAllTextAsync(versionMarker, config.Runtime.Version, cancellationToken);
         Directory.Delete(stage, true);
         File.Delete(zipPath);
     }
@@ -170,8 +170,7 @@ public sealed class FileSynchronizer(ApiClient api)
         {
             try
             {
-                var line = lines[index];
-                packs = System.Text.Json.JsonSerializer.Deserialize<List<string>>(line["resourcePacks:".Length..]) ?? [];
+                packs = System.Text.Json.JsonSerializer.Deserialize<List<string>>(lines[index]["resourcePacks:".Length..]) ?? [];
             }
             catch (System.Text.Json.JsonException)
             {
